@@ -1,0 +1,5 @@
+namespace HeadsetService.WebSockets
+{
+    public delegate void ClientDisconnectedEventHandler();
+    public delegate void MessageEventHandler(string message);
+}
