@@ -160,10 +160,15 @@ namespace HeadsetService
 
         /// <summary>
         /// Any request to show the window becomes a request to hide it unless m_bShowDebugForm is
-        /// true. Hiding always passes through unchanged.
+        /// true. Hiding always passes through unchanged. The window handle is created even while
+        /// hidden, so that Close() raises FormClosed and ends the message loop.
         /// </summary>
         protected override void SetVisibleCore(bool value)
         {
+            if (!IsHandleCreated)
+            {
+                CreateHandle();
+            }
             base.SetVisibleCore(value && m_bShowDebugForm);
         }
 

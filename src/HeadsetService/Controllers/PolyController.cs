@@ -57,6 +57,58 @@ namespace HeadsetService.Controllers
         public event ControllerDeviceEventHandler OnControllerDeviceEvent;
         public event ControllerCallEventHandler OnControllerCallEvent;
 
+        public PolyController()
+        {
+            logger.Debug("PolyController constructor");
+            m_sessionManager = new COMSessionManager();
+            m_sessionManagerEvents = (ICOMSessionManagerEvents_Event)m_sessionManager;
+            m_sessionManagerEvents.onDeviceStateChanged += SessionManagerEvents_onDeviceStateChanged;
+            logger.Debug("PolyController constructor end");
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                logger.Debug("Poly Dispose");
+                Disconnect();
+                if (m_sessionManagerEvents != null)
+                {
+                    m_sessionManagerEvents.onDeviceStateChanged -= SessionManagerEvents_onDeviceStateChanged;
+                    m_sessionManagerEvents = null;
+                }
+                m_sessionManager = null;
+                logger.Debug("Poly Dispose end");
+            }
+            catch (Exception e)
+            {
+                logger.Error("Exception stopping Poly" + e.ToString());
+            }
+        }
+
+        public void Connect(string clientName)
+        {
+            logger.Debug("Connect");
+            m_sessionManager.Register(clientName, out m_session);
+            m_callEvents = (ICOMCallEvents_Event)m_session;
+            m_callEvents.onCallStateChanged += CallEvents_onCallStateChanged;
+            FirstScan();
+            logger.Debug("Connect end");
+        }
+
+        public void Disconnect()
+        {
+            logger.Debug("Disconnect");
+            if (m_session != null)
+            {
+                m_callEvents.onCallStateChanged -= CallEvents_onCallStateChanged;
+                m_callEvents = null;
+                m_sessionManager.Unregister(m_session);
+                m_session = null;
+            }
+            logger.Debug("Disconnect end");
+        }
+
         public bool Activate(string deviceName)
         {
             try

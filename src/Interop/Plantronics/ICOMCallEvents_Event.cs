@@ -7,7 +7,6 @@ namespace Interop.Plantronics
     
     // CAUTION: Do not directly implement this interface; use the Event Provider classes returned 
     // from ConnectionPoint containers when subscribing to COM events.
-    [ComImport]
     [ComEventInterfaceAttribute(typeof(ICOMCallEvents), typeof(ICOMCallEvents))]
     [TypeIdentifierAttribute("69ED1B66-6D98-4C42-858E-7D8CB2728AB7", "Interop.Plantronics.ICO" +
         "MCallEvents_Event")]

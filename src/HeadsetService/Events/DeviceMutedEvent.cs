@@ -1,0 +1,10 @@
+namespace HeadsetService.Events
+{
+    public class DeviceMutedEvent : AbstractControllerEvent
+    {
+        public DeviceMutedEvent(string controller, string device)
+            : base(controller, device)
+        {
+        }
+    }
+}

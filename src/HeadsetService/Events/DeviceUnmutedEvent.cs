@@ -1,0 +1,10 @@
+namespace HeadsetService.Events
+{
+    public class DeviceUnmutedEvent : AbstractControllerEvent
+    {
+        public DeviceUnmutedEvent(string controller, string device)
+            : base(controller, device)
+        {
+        }
+    }
+}
