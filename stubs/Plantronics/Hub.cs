@@ -160,12 +160,14 @@ namespace Interop.Plantronics
         }
 
         /// <summary>
-        /// A button on the headset, which the Hub reports as a call state of one of its calls.
+        /// A button on the headset, which the Hub reports as a call state of one of its calls. The
+        /// state is named without its prefix (AcceptCall for CallState_AcceptCall), because the
+        /// embedded interop enum cannot be named outside the program.
         /// </summary>
-        public void Press(int callId, CallState callState)
+        public void Press(int callId, string callState)
         {
             Print("call " + callId + ": " + callState);
-            COMSession.Raise(new COMCallEventArgs(Calls[callId].Call, callState));
+            COMSession.Raise(new COMCallEventArgs(Calls[callId].Call, (CallState)Enum.Parse(typeof(CallState), "CallState_" + callState)));
         }
 
         internal void NewCall(COMCall call, string state, COMContact contact)

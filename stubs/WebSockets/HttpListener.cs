@@ -28,10 +28,19 @@ namespace HeadsetService.WebSockets
             m_tcpListener.Start();
         }
 
+        // Like HttpListener, hands on only connections that sent a whole request header.
         public async Task<HttpListenerContext> GetContextAsync()
         {
-            TcpClient tcpClient = await m_tcpListener.AcceptTcpClientAsync().ConfigureAwait(false);
-            return await HttpListenerContext.ReadAsync(tcpClient).ConfigureAwait(false);
+            while (true)
+            {
+                TcpClient tcpClient = await m_tcpListener.AcceptTcpClientAsync().ConfigureAwait(false);
+                HttpListenerContext context = await HttpListenerContext.ReadAsync(tcpClient).ConfigureAwait(false);
+                if (context != null)
+                {
+                    return context;
+                }
+                tcpClient.Close();
+            }
         }
 
         public void Stop()

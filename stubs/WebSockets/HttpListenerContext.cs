@@ -38,7 +38,7 @@ namespace HeadsetService.WebSockets
         public HttpListenerResponse Response { get; }
 
         // Reads the request line and the header fields, byte by byte, so that nothing after the
-        // blank line is taken from the stream.
+        // blank line is taken from the stream. Null when the connection ends before the blank line.
         internal static async Task<HttpListenerContext> ReadAsync(TcpClient tcpClient)
         {
             Stream stream = tcpClient.GetStream();
@@ -46,8 +46,12 @@ namespace HeadsetService.WebSockets
             StringBuilder line = new StringBuilder();
             byte[] oneByte = new byte[1];
             bool firstLine = true;
-            while (await stream.ReadAsync(oneByte, 0, 1).ConfigureAwait(false) == 1)
+            while (true)
             {
+                if (await stream.ReadAsync(oneByte, 0, 1).ConfigureAwait(false) != 1)
+                {
+                    return null;
+                }
                 if (oneByte[0] != '\n')
                 {
                     if (oneByte[0] != '\r')

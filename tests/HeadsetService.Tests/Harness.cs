@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
@@ -20,7 +21,7 @@ namespace HeadsetService.Tests
     {
         private readonly Thread m_thread;
 
-        public RunningService()
+        public RunningService(int port = 37789)
         {
             using (ManualResetEventSlim created = new ManualResetEventSlim())
             {
@@ -34,6 +35,19 @@ namespace HeadsetService.Tests
                 m_thread.Start();
                 created.Wait();
             }
+            // The server starts listening on a task of its own.
+            Wait.Until(() =>
+            {
+                try
+                {
+                    new TcpClient("127.0.0.1", port).Close();
+                    return true;
+                }
+                catch (SocketException)
+                {
+                    return false;
+                }
+            });
         }
 
         public global::HeadsetService.HeadsetService Form { get; private set; }

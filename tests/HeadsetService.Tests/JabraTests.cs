@@ -38,7 +38,8 @@ namespace HeadsetService.Tests
         public void EstablishConnectionConnectsTheClientAndTheDeviceIsListed()
         {
             m_client.Request("EstablishConnection", new { clientName = "Softphone" });
-            Assert.Equal("Softphone", IntegrationService.ConnectedClientName);
+            // The controllers connect after the reply.
+            Wait.Until(() => IntegrationService.ConnectedClientName == "Softphone");
             Assert.Equal(new[] { HEADSET }, m_client.WaitForDevice("Jabra", HEADSET));
         }
 

@@ -104,7 +104,7 @@ namespace HeadsetService.Tests
             Registry.SetValue(key, "WebSocketPort", 37790);
             try
             {
-                using (new RunningService())
+                using (new RunningService(37790))
                 using (Client client = new Client(37790))
                 {
                     Assert.True((bool)client.Request("KeepAlive")["successful"]);

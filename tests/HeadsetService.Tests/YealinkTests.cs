@@ -50,7 +50,8 @@ namespace HeadsetService.Tests
         public void EstablishConnectionConnectsTheSoftphoneAndTheDongleIsListed()
         {
             m_client.Request("EstablishConnection", new { clientName = "Softphone" });
-            Assert.Equal("Softphone", IntegrationService.ConnectedClientName);
+            // The controllers connect after the reply.
+            Wait.Until(() => IntegrationService.ConnectedClientName == "Softphone");
             Assert.Equal(new[] { DONGLE }, m_client.WaitForDevice("Yealink", DONGLE));
         }
 
