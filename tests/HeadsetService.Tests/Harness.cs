@@ -70,14 +70,16 @@ namespace HeadsetService.Tests
     {
         private readonly ClientWebSocket m_webSocket = new ClientWebSocket();
         private readonly BlockingCollection<JObject> m_messages = new BlockingCollection<JObject>();
+        private readonly Thread m_receiver;
         private int m_iReqId;
 
         public Client(int port = 37789)
         {
+            m_receiver = new Thread(ReceiveMessages) { IsBackground = true };
             try
             {
                 m_webSocket.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/"), CancellationToken.None).Wait(5000);
-                new Thread(ReceiveMessages) { IsBackground = true }.Start();
+                m_receiver.Start();
             }
             catch (AggregateException)
             {
@@ -204,11 +206,22 @@ namespace HeadsetService.Tests
             }
         }
 
+        /// <summary>
+        /// Goes away with a close handshake: the receiving thread takes the server's close frame.
+        /// </summary>
         public void Dispose()
         {
-            if (m_webSocket.State == WebSocketState.Open)
+            try
             {
-                m_webSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, string.Empty, CancellationToken.None).Wait(5000);
+                if (m_webSocket.State == WebSocketState.Open)
+                {
+                    m_webSocket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, string.Empty, CancellationToken.None).Wait(5000);
+                    m_receiver.Join(5000);
+                }
+            }
+            catch (AggregateException)
+            {
+                // The connection went away meanwhile.
             }
             m_webSocket.Dispose();
         }
