@@ -50,12 +50,13 @@ namespace HeadsetService.Tests
             if (withStandIn)
             {
                 DirectoryInfo testFolder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-                string standIn = Path.GetFullPath(Path.Combine(testFolder.FullName, "..", "..", "..", "..", "..",
-                    "stubs", "DSEASDK", "bin", testFolder.Parent.Name, "net48", "DSEASDK"));
+                string standInFolder = Path.GetFullPath(Path.Combine(testFolder.FullName, "..", "..", "..", "..", "..",
+                    "stubs", "DSEASDK", "bin", testFolder.Parent.Name, "net48"));
                 m_standIn = new Process
                 {
-                    StartInfo = new ProcessStartInfo(standIn, "\"" + HEADSET + "\"")
+                    StartInfo = new ProcessStartInfo(Path.Combine(standInFolder, "DSEASDK"), "DSEASDK.exe \"" + HEADSET + "\"")
                     {
+                        WorkingDirectory = standInFolder,
                         UseShellExecute = false,
                         RedirectStandardInput = true,
                         RedirectStandardOutput = true
