@@ -97,26 +97,53 @@ namespace HeadsetService.Tests
             }
         }
 
+        /// <summary>
+        /// Runs the action with a value set in the program's registry key, then removes it.
+        /// </summary>
+        private static void WithRegistryValue(string name, int value, Action action)
+        {
+            Registry.SetValue(@"HKEY_CURRENT_USER\SOFTWARE\Unify\HeadsetService", name, value);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Unify\HeadsetService", true))
+                {
+                    registryKey.DeleteValue(name);
+                }
+            }
+        }
+
         [Fact]
         public void TheWebSocketPortComesFromTheRegistry()
         {
-            const string key = @"HKEY_CURRENT_USER\SOFTWARE\Unify\HeadsetService";
-            Registry.SetValue(key, "WebSocketPort", 37790);
-            try
+            WithRegistryValue("WebSocketPort", 37790, () =>
             {
                 using (new RunningService(37790))
                 using (Client client = new Client(37790))
                 {
                     Assert.True((bool)client.Request("KeepAlive")["successful"]);
                 }
-            }
-            finally
+            });
+        }
+
+        [Fact]
+        public void TheFormIsHiddenUnlessShowDebugFormIs1()
+        {
+            using (RunningService service = new RunningService())
             {
-                using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Unify\HeadsetService", true))
-                {
-                    registryKey.DeleteValue("WebSocketPort");
-                }
+                Wait.Until(() => service.Form.IsHandleCreated);
+                Assert.False(service.Form.Visible);
             }
+            WithRegistryValue("ShowDebugForm", 1, () =>
+            {
+                using (RunningService service = new RunningService())
+                {
+                    Wait.Until(() => service.Form.Visible);
+                }
+            });
         }
 
         [Fact]
