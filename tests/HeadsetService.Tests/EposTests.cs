@@ -104,10 +104,7 @@ namespace HeadsetService.Tests
 
         private void AssertCallEvent(string eventType, string callId)
         {
-            JObject content = m_client.Expect(eventType);
-            Assert.Equal("Epos", (string)content["controller"]);
-            Assert.Equal(HEADSET, (string)content["device"]);
-            Assert.Equal(callId, (string)content["callId"]);
+            m_client.ExpectCallEvent(eventType, "Epos", HEADSET, callId);
         }
 
         private void AssertSucceeds(string requestType, object content)

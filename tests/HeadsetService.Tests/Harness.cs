@@ -154,6 +154,17 @@ namespace HeadsetService.Tests
         }
 
         /// <summary>
+        /// Waits for a call event and checks where it comes from and which call it names.
+        /// </summary>
+        public void ExpectCallEvent(string eventType, string controller, string device, string callId)
+        {
+            JObject content = Expect(eventType);
+            Assert.Equal(controller, (string)content["controller"]);
+            Assert.Equal(device, (string)content["device"]);
+            Assert.Equal(callId, (string)content["callId"]);
+        }
+
+        /// <summary>
         /// The next message, or null when none comes in time.
         /// </summary>
         public JObject Next(int timeoutMs = 5000)

@@ -1,6 +1,5 @@
 using System;
 using JabraSDK;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace HeadsetService.Tests
@@ -28,10 +27,7 @@ namespace HeadsetService.Tests
 
         private void AssertCallEvent(string eventType, string callId)
         {
-            JObject content = m_client.Expect(eventType);
-            Assert.Equal("Jabra", (string)content["controller"]);
-            Assert.Equal(HEADSET, (string)content["device"]);
-            Assert.Equal(callId, (string)content["callId"]);
+            m_client.ExpectCallEvent(eventType, "Jabra", HEADSET, callId);
         }
 
         [Fact]

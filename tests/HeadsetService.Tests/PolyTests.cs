@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Interop.Plantronics;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace HeadsetService.Tests
@@ -41,10 +40,7 @@ namespace HeadsetService.Tests
 
         private void AssertCallEvent(string eventType, string callId)
         {
-            JObject content = m_client.Expect(eventType);
-            Assert.Equal("Poly", (string)content["controller"]);
-            Assert.Equal(HEADSET, (string)content["device"]);
-            Assert.Equal(callId, (string)content["callId"]);
+            m_client.ExpectCallEvent(eventType, "Poly", HEADSET, callId);
         }
 
         [Fact]

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Newtonsoft.Json.Linq;
 using Xunit;
 using YealinkUsbSDK;
 
@@ -40,10 +39,7 @@ namespace HeadsetService.Tests
 
         private void AssertCallEvent(string eventType, string callId)
         {
-            JObject content = m_client.Expect(eventType);
-            Assert.Equal("Yealink", (string)content["controller"]);
-            Assert.Equal(DONGLE, (string)content["device"]);
-            Assert.Equal(callId, (string)content["callId"]);
+            m_client.ExpectCallEvent(eventType, "Yealink", DONGLE, callId);
         }
 
         [Fact]
