@@ -352,17 +352,14 @@ namespace JabraSDK
     /// </summary>
     public class IntegrationService : IIntegrationService
     {
-        private ClientStateId m_clientState;
-
         public static string ConnectedClientName { get; private set; }
         public static ClientStateId CurrentClientState { get; private set; }
 
         public ClientStateId ClientState
         {
-            get { return m_clientState; }
+            get { return CurrentClientState; }
             set
             {
-                m_clientState = value;
                 CurrentClientState = value;
                 Console.WriteLine("Jabra stand-in: client state " + value);
             }
