@@ -1,7 +1,8 @@
 /*
  * Runs as a hidden Windows Forms window that bridges one websocket client to the vendor headset
- * controllers. The constructor reads a debug-visibility flag and a port from the registry, starts
- * the WebSocketServer, and then builds every controller whose constructor succeeds. Each incoming
+ * controllers. The constructor reads a debug-visibility flag, a port and the web origins allowed
+ * to connect from the registry, starts the WebSocketServer, and then builds every controller whose
+ * constructor succeeds. Each incoming
  * text message goes through ProcessMessage to one Process...Request handler, which works on the
  * shared active controller under m_lock and answers with a serialized reply carrying the request
  * id. Controller call and device events travel the other way as server events, and they are sent
@@ -127,9 +128,19 @@ namespace HeadsetService
                 intVal = DEFAULT_PORT;
             }
 
+            // Web pages may connect only from the origins listed in AllowedOrigins, separated by ';'
+            // (for one user: CurrentUser, or for all users: LocalMachine). A client that is not a
+            // web page sends no origin.
+            objVal = Registry.GetValue(@"HKEY_CURRENT_USER\SOFTWARE\Unify\HeadsetService", "AllowedOrigins", null);
+            if (objVal == null)
+            {
+                objVal = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Unify\HeadsetService", "AllowedOrigins", null);
+            }
+            string[] allowedOrigins = ((objVal as string) ?? string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+
             // Both handlers are attached before Start, so a disconnect or message raised once the
             // server runs already reaches this form.
-            m_webSocketServer = new WebSocketServer(intVal);
+            m_webSocketServer = new WebSocketServer(intVal, allowedOrigins);
             m_webSocketServer.OnClientDisconnected += WebSocketServer_OnClientDisconnected;
             m_webSocketServer.OnMessage += WebSocketServer_OnMessage;
             m_webSocketServer.Start();
@@ -332,8 +343,8 @@ namespace HeadsetService
         }
 
         /// <summary>
-        /// Runs when the websocket client goes away. The active controller is deactivated first,
-        /// then every controller is disconnected, each step with its own try.
+        /// Runs when the websocket client goes away. The active controller is deactivated and
+        /// dropped first, then every controller is disconnected, each step with its own try.
         /// </summary>
         private void DisconnectControllers()
         {
@@ -350,6 +361,8 @@ namespace HeadsetService
                     {
                         logger.Warn("Deactivating controller '" + m_activeController.Name + "' failed: " + e.ToString());
                     }
+                    // A client that connects next starts with no active device.
+                    m_activeController = null;
                 }
                 foreach (IController controller in m_controllers)
                 {
@@ -716,10 +729,12 @@ namespace HeadsetService
                             List<string> availableControllerDevices = controller.DeviceNameList;
                             foreach (string device in availableControllerDevices)
                             {
-                                // Dictionary.Add throws when the name is already present, for
-                                // example when two controllers report the same device name. The
-                                // catch below then turns the whole reply into a failure.
-                                m_deviceControllerDict.Add(device, controller);
+                                // When two controllers report the same device name, the first
+                                // controller keeps it, as for a repeated connect event.
+                                if (!m_deviceControllerDict.ContainsKey(device))
+                                {
+                                    m_deviceControllerDict.Add(device, controller);
+                                }
                             }
 
                             // An available controller with no devices still appears in the reply,

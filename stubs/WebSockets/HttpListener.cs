@@ -9,6 +9,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
@@ -34,7 +35,15 @@ namespace HeadsetService.WebSockets
             while (true)
             {
                 TcpClient tcpClient = await m_tcpListener.AcceptTcpClientAsync().ConfigureAwait(false);
-                HttpListenerContext context = await HttpListenerContext.ReadAsync(tcpClient).ConfigureAwait(false);
+                HttpListenerContext context = null;
+                try
+                {
+                    context = await HttpListenerContext.ReadAsync(tcpClient).ConfigureAwait(false);
+                }
+                catch (IOException)
+                {
+                    // The connection was reset before its request header was whole.
+                }
                 if (context != null)
                 {
                     return context;

@@ -6,6 +6,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -79,8 +80,13 @@ namespace HeadsetService.WebSockets
             return new HttpListenerContext(tcpClient, headers);
         }
 
+        // Like HttpListener, accepts only version 13 of the WebSocket protocol.
         public async Task<HttpListenerWebSocketContext> AcceptWebSocketAsync(string subProtocol)
         {
+            if (!m_headers.TryGetValue("Sec-WebSocket-Version", out string version) || version != "13")
+            {
+                throw new WebSocketException(WebSocketError.UnsupportedVersion);
+            }
             string accept;
             using (SHA1 sha1 = SHA1.Create())
             {
@@ -109,7 +115,13 @@ namespace HeadsetService.WebSockets
         internal HttpListenerRequest(Dictionary<string, string> headers)
         {
             m_headers = headers;
+            foreach (KeyValuePair<string, string> header in headers)
+            {
+                Headers[header.Key] = header.Value;
+            }
         }
+
+        public NameValueCollection Headers { get; } = new NameValueCollection();
 
         public bool IsWebSocketRequest
         {

@@ -73,13 +73,20 @@ namespace HeadsetService.Tests
         private readonly Thread m_receiver;
         private int m_iReqId;
 
-        public Client(int port = 37789)
+        public Client(int port = 37789, string origin = null)
         {
             m_receiver = new Thread(ReceiveMessages) { IsBackground = true };
+            if (origin != null)
+            {
+                // As a browser does for a web page
+                m_webSocket.Options.SetRequestHeader("Origin", origin);
+            }
             try
             {
-                m_webSocket.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/"), CancellationToken.None).Wait(5000);
-                m_receiver.Start();
+                if (m_webSocket.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/"), CancellationToken.None).Wait(5000))
+                {
+                    m_receiver.Start();
+                }
             }
             catch (AggregateException)
             {

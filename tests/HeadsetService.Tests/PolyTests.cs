@@ -140,8 +140,16 @@ namespace HeadsetService.Tests
         {
             m_client.Request("EstablishConnection", new { clientName = "Softphone" });
             Wait.Until(() => COMSessionManager.RegisteredPluginNames.Contains("Softphone"));
+            m_device = COMDevice.Plug(HEADSET);
+            m_client.WaitForDevice("Poly", HEADSET);
+            m_client.Request("ActivateDevice", new { device = HEADSET });
             m_client.Dispose();
             Wait.Until(() => !COMSessionManager.RegisteredPluginNames.Contains("Softphone"));
+            using (Client next = new Client())
+            {
+                // The next client starts with no active device.
+                Assert.Equal("There is no active device.", (string)next.Request("MuteDevice")["reason"]);
+            }
         }
     }
 }

@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
+using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
@@ -67,6 +69,13 @@ namespace HeadsetService.Tests
         {
             using (new RunningService())
             {
+                // A client whose handshake fails (an older protocol version) is lost alone.
+                using (TcpClient olderClient = new TcpClient("127.0.0.1", 37789))
+                {
+                    byte[] handshake = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: 127.0.0.1:37789\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n" +
+                                                              "Sec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\nSec-WebSocket-Version: 8\r\n\r\n");
+                    olderClient.GetStream().Write(handshake, 0, handshake.Length);
+                }
                 using (Client first = new Client())
                 using (Client second = new Client())
                 {
@@ -100,7 +109,7 @@ namespace HeadsetService.Tests
         /// <summary>
         /// Runs the action with a value set in the program's registry key, then removes it.
         /// </summary>
-        private static void WithRegistryValue(string name, int value, Action action)
+        private static void WithRegistryValue(string name, object value, Action action)
         {
             Registry.SetValue(@"HKEY_CURRENT_USER\SOFTWARE\Unify\HeadsetService", name, value);
             try
@@ -125,6 +134,25 @@ namespace HeadsetService.Tests
                 using (Client client = new Client(37790))
                 {
                     Assert.True((bool)client.Request("KeepAlive")["successful"]);
+                }
+            });
+        }
+
+        [Fact]
+        public void AWebPageIsAcceptedOnlyFromAnAllowedOrigin()
+        {
+            WithRegistryValue("AllowedOrigins", "https://softphone.example;https://desk.example", () =>
+            {
+                using (new RunningService())
+                {
+                    using (Client foreign = new Client(origin: "https://foreign.example"))
+                    {
+                        Assert.NotEqual(WebSocketState.Open, foreign.State);
+                    }
+                    using (Client allowed = new Client(origin: "https://desk.example"))
+                    {
+                        Assert.True((bool)allowed.Request("KeepAlive")["successful"]);
+                    }
                 }
             });
         }

@@ -13,6 +13,7 @@ namespace HeadsetService.WebSockets
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
         private readonly string m_wsUri; // Local URI on which this WebSocket server listens
+        private readonly string[] m_allowedOrigins; // Origins of the web pages that may connect
         // WebSocket server task
         private Task m_wsServerTask;
         private HttpListener m_wsServer;
@@ -26,9 +27,10 @@ namespace HeadsetService.WebSockets
         // Send synchronization
         private readonly SemaphoreSlim m_semaphoreSend = new SemaphoreSlim(1, 1);
 
-        public WebSocketServer(int port)
+        public WebSocketServer(int port, string[] allowedOrigins)
         {
             m_wsUri = $"http://127.0.0.1:{port}/";
+            m_allowedOrigins = allowedOrigins;
         }
 
         public void Start()
@@ -139,6 +141,8 @@ namespace HeadsetService.WebSockets
                 catch (Exception ex)
                 {
                     logger.Error($"WebSocket server failed to be started: " + ex.ToString());
+                    m_wsServerTask = null;
+                    return;
                 }
 
                 while (!m_cancellationTokenSource.IsCancellationRequested)
@@ -154,31 +158,48 @@ namespace HeadsetService.WebSockets
                     }
 
                     HttpListenerContext listenerContext = listenerTask.Result;
-                    if (listenerContext.Request.IsWebSocketRequest)
+                    try
                     {
-                        // Refuse second WebSocket client
-                        if (m_wsClient != null)
+                        if (listenerContext.Request.IsWebSocketRequest)
                         {
-                            logger.Debug($"Refusing a second WebSocket client.");
-                            listenerContext.Response.StatusCode = (int)HttpStatusCode.NotAcceptable;
-                            listenerContext.Response.Close();
+                            string origin = listenerContext.Request.Headers["Origin"];
+                            // Refuse a web page from an origin that is not allowed: a browser always
+                            // sends the origin of its page, a client that is no web page sends none
+                            if (origin != null && !Array.Exists(m_allowedOrigins, allowedOrigin => string.Equals(allowedOrigin, origin, StringComparison.OrdinalIgnoreCase)))
+                            {
+                                logger.Debug($"Refusing a WebSocket client from the origin '{origin}'.");
+                                listenerContext.Response.StatusCode = (int)HttpStatusCode.Forbidden;
+                                listenerContext.Response.Close();
+                            }
+                            // Refuse second WebSocket client
+                            else if (m_wsClient != null)
+                            {
+                                logger.Debug($"Refusing a second WebSocket client.");
+                                listenerContext.Response.StatusCode = (int)HttpStatusCode.NotAcceptable;
+                                listenerContext.Response.Close();
+                            }
+                            else
+                            {
+                                // Accept the WebSocket
+                                logger.Debug($"WebSocket client accepted.");
+                                m_wsClient = (await listenerContext.AcceptWebSocketAsync(null)).WebSocket;
+                                // Start reading task
+                                Task wsReadTask = new Task(WSReadTask);
+                                wsReadTask.Start();
+                            }
                         }
                         else
                         {
-                            // Accept the WebSocket
-                            logger.Debug($"WebSocket client accepted.");
-                            m_wsClient = (await listenerContext.AcceptWebSocketAsync(null)).WebSocket;
-                            // Start reading task
-                            Task wsReadTask = new Task(WSReadTask);
-                            wsReadTask.Start();
+                            // Refuse non WebSocket clients
+                            logger.Debug($"Refusing non WebSocket client.");
+                            listenerContext.Response.StatusCode = (int)HttpStatusCode.BadRequest;
+                            listenerContext.Response.Close();
                         }
                     }
-                    else
+                    catch (Exception ex)
                     {
-                        // Refuse non WebSocket clients
-                        logger.Debug($"Refusing non WebSocket client.");
-                        listenerContext.Response.StatusCode = (int)HttpStatusCode.BadRequest;
-                        listenerContext.Response.Close();
+                        // Only this client is lost: the server goes on accepting others
+                        logger.Error($"WebSocket client handshake failure: " + ex.ToString());
                     }
                 }
             }
@@ -193,6 +214,8 @@ namespace HeadsetService.WebSockets
             try
             {
                 StringBuilder sbMessage = new StringBuilder();
+                // Keeps the bytes of a character that a chunk splits for the next chunk
+                Decoder decoder = Encoding.UTF8.GetDecoder();
                 while ((!m_cancellationTokenSource.IsCancellationRequested) && m_wsClient != null && m_wsClient.State == WebSocketState.Open)
                 {
                     // Receive
@@ -208,7 +231,9 @@ namespace HeadsetService.WebSockets
                     }
                     else if (result.MessageType == WebSocketMessageType.Text)
                     {
-                        sbMessage.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                        char[] chars = new char[decoder.GetCharCount(buffer, 0, result.Count)];
+                        decoder.GetChars(buffer, 0, result.Count, chars, 0);
+                        sbMessage.Append(chars);
                         if (result.EndOfMessage)
                         {
                             string message = sbMessage.ToString();
