@@ -1,4 +1,5 @@
 using System;
+using HeadsetService.Controllers;
 using JabraSDK;
 using Xunit;
 
@@ -48,6 +49,22 @@ namespace HeadsetService.Tests
 
             Assert.True((bool)m_client.Request("DeactivateDevice")["successful"]);
             Assert.Equal(ClientStateId.NotReadyForTelephony, IntegrationService.CurrentClientState);
+        }
+
+        [Fact]
+        public void ActivatingADeviceThatIsNotPluggedFails()
+        {
+            JabraController controller = new JabraController();
+            try
+            {
+                Wait.Until(() => controller.DeviceNameList.Contains(HEADSET));
+                Assert.True(controller.Activate(HEADSET));
+                Assert.False(controller.Activate(OTHER_HEADSET));
+            }
+            finally
+            {
+                controller.Dispose();
+            }
         }
 
         [Fact]

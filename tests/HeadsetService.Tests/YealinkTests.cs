@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using HeadsetService.Controllers;
 using Xunit;
 using YealinkUsbSDK;
 
@@ -60,6 +61,22 @@ namespace HeadsetService.Tests
 
             Assert.True((bool)m_client.Request("DeactivateDevice")["successful"]);
             Assert.False(IntegrationService.SoftphoneReady);
+        }
+
+        [Fact]
+        public void ActivatingADeviceThatIsNotPluggedFails()
+        {
+            YealinkController controller = new YealinkController();
+            try
+            {
+                Wait.Until(() => controller.DeviceNameList.Contains(DONGLE));
+                Assert.True(controller.Activate(DONGLE));
+                Assert.False(controller.Activate(OTHER_HEADSET));
+            }
+            finally
+            {
+                controller.Dispose();
+            }
         }
 
         [Fact]

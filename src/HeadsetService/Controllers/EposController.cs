@@ -268,6 +268,7 @@ namespace HeadsetService.Controllers
             {
                 logger.Debug($"Activate - Device name: {deviceName}");
 
+                EposDevice foundDevice = null;
                 lock (m_devices)
                 {
                     if (m_devices.Count > 0)
@@ -278,18 +279,19 @@ namespace HeadsetService.Controllers
                             logger.Debug($"Activate - Foreach Device: {deviceEntry.Value.DeviceName}");
                             if (deviceName.ToLowerInvariant() == deviceEntry.Value.DeviceName.ToLowerInvariant())
                             {
-                                m_currentDevice = deviceEntry.Value;
+                                foundDevice = deviceEntry.Value;
                                 break;
                             }
                         }
                     }
                 }
 
-                if (m_currentDevice == null)
+                if (foundDevice == null)
                 {
                     logger.Debug("Activate end - Device not found.");
                     return false;
                 }
+                m_currentDevice = foundDevice;
 
                 SendReqActiveDeviceChanged(m_currentDevice.DevicePath);
 
@@ -346,6 +348,7 @@ namespace HeadsetService.Controllers
             catch (Exception exception)
             {
                 logger.Error($"Mute headset Exception: {exception.ToString()}");
+                m_bMuted = false;
                 throw exception;
             }
         }
@@ -377,6 +380,7 @@ namespace HeadsetService.Controllers
             catch (Exception exception)
             {
                 logger.Error($"Unmute headset Exception: {exception.ToString()}");
+                m_bMuted = true;
                 throw exception;
             }
         }

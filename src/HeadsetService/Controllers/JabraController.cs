@@ -237,6 +237,7 @@ namespace HeadsetService.Controllers
             {
                 logger.Debug("Activate - Device name: " + deviceName);
 
+                IDevice foundDevice = null;
                 lock (m_devices)
                 {
                     if (m_devices.Count > 0)
@@ -248,18 +249,19 @@ namespace HeadsetService.Controllers
                             logger.Debug("Activate - Foreach Device: " + value);
                             if (deviceName.ToLowerInvariant() == value.ToLowerInvariant())
                             {
-                                m_currentDevice = device;
+                                foundDevice = device;
                                 break;
                             }
                         }
                     }
                 }
 
-                if (m_currentDevice == null)
+                if (foundDevice == null)
                 {
                     logger.Debug("Activate end - Device not found.");
                     return false;
                 }
+                m_currentDevice = foundDevice;
 
                 try
                 {
@@ -344,6 +346,7 @@ namespace HeadsetService.Controllers
             catch (Exception e)
             {
                 logger.Error("SetMicrophoneMuted Exception: " + e.ToString());
+                m_bMuted = false;
                 throw e;
             }
         }
@@ -382,6 +385,7 @@ namespace HeadsetService.Controllers
             catch (Exception e)
             {
                 logger.Error("SetMicrophoneMuted Exception: " + e.ToString());
+                m_bMuted = true;
                 throw e;
             }
         }

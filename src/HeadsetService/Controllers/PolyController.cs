@@ -166,6 +166,7 @@ namespace HeadsetService.Controllers
             catch (Exception e)
             {
                 logger.Error("Set DeviceListener.mute Exception: " + e.ToString());
+                m_bMuted = false;
                 throw e;
             }
         }
@@ -192,6 +193,7 @@ namespace HeadsetService.Controllers
             catch (Exception e)
             {
                 logger.Error("Set DeviceListener.mute Exception: " + e.ToString());
+                m_bMuted = true;
                 throw e;
             }
         }
@@ -746,7 +748,7 @@ namespace HeadsetService.Controllers
                 PolyDevice oldDevice = m_hubActiveDevice;
                 m_hubActiveDevice.ReleaseDevice();
                 m_hubActiveDevice = GetHubActiveDevice();
-                if (m_hubActiveDevice == null)
+                if (m_hubActiveDevice == null || m_hubActiveDevice.ProductName != oldDevice.ProductName)
                 {
                     if (null != m_currentDevice)
                     {
@@ -756,6 +758,16 @@ namespace HeadsetService.Controllers
                     }
                     FireControllerDeviceEvent(new ControllerDeviceEventArgs(this, oldDevice.ProductName,
                         DeviceEventType.DeviceDisconnected));
+                    if (m_hubActiveDevice != null)
+                    {
+                        FireControllerDeviceEvent(new ControllerDeviceEventArgs(this, m_hubActiveDevice.ProductName,
+                            DeviceEventType.DeviceConnected));
+                    }
+                }
+                else if (null != m_currentDevice)
+                {
+                    // The old device object was released: the current device is the hub's new one
+                    m_currentDevice = m_hubActiveDevice;
                 }
             }
             logger.Debug("OnDeviceRemoved end");

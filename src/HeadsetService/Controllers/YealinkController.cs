@@ -197,6 +197,7 @@ namespace HeadsetService.Controllers
             {
                 logger.Debug("Activate - Device name: " + deviceName);
 
+                IDevice foundDevice = null;
                 lock (m_devices)
                 {
                     if (m_devices.Count > 0)
@@ -209,18 +210,19 @@ namespace HeadsetService.Controllers
                             logger.Debug("Activate - Foreach Device: " + deviceNameFound);
                             if (deviceName.ToLowerInvariant() == deviceNameFound.ToLowerInvariant())
                             {
-                                m_currentDevice = device;
+                                foundDevice = device;
                                 break;
                             }
                         }
                     }
                 }
 
-                if (m_currentDevice == null)
+                if (foundDevice == null)
                 {
                     logger.Debug("Activate end - Device not found.");
                     return false;
                 }
+                m_currentDevice = foundDevice;
 
                 try
                 {
@@ -298,6 +300,7 @@ namespace HeadsetService.Controllers
             catch (Exception exception)
             {
                 logger.Error("SetMute Exception: " + exception.ToString());
+                m_bMuted = false;
                 throw exception;
             }
         }
@@ -330,6 +333,7 @@ namespace HeadsetService.Controllers
             catch (Exception exception)
             {
                 logger.Error("SetMute Exception: " + exception.ToString());
+                m_bMuted = true;
                 throw exception;
             }
         }
@@ -769,6 +773,8 @@ namespace HeadsetService.Controllers
                             ((ICallControl)m_currentDevice).TerminateCall(m_primaryCall.YealinkCallId);
 
                             m_primaryCall = null;
+                            // The mute belonged to the ended call: the next call starts unmuted
+                            m_bMuted = false;
 
                             SetCallControlState(CallControlState.Idle);
                         }
@@ -1083,6 +1089,7 @@ namespace HeadsetService.Controllers
         {
             m_primaryCall = null;
             m_secondaryCall = null;
+            m_bMuted = false;
 
             SetCallControlState(CallControlState.Idle);
         }
