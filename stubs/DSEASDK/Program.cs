@@ -7,8 +7,9 @@
  * logs in it reports each headset named on its command line with EvtHeadsetConnected. It prints
  * every message it receives and sends, and turns the lines typed on its standard input into
  * device events: accept, reject, hold, resume, end (for the last call it was told of), mute,
- * unmute, mutestatus, offhook, plug NAME, unplug NAME. Each message goes out in a write of its
- * own with a short pause after it, because the controller parses one XML document per read.
+ * unmute, mutestatus, offhook, plug NAME, unplug NAME; close ends the connection, as the SDK does
+ * when it stops. Each message goes out in a write of its own with a short pause after it, but the
+ * acknowledge of the login and the headsets after it go out in one write, as the SDK may send them.
  */
 using System;
 using System.Collections.Generic;
@@ -97,9 +98,9 @@ namespace DSEASDK
                     }
                 }
             }
-            catch (IOException)
+            catch (Exception exception) when (exception is IOException || exception is ObjectDisposedException)
             {
-                // The softphone went away.
+                // The softphone went away, or the connection was closed.
             }
             Console.WriteLine("DSEASDK stand-in: connection closed");
         }
@@ -189,7 +190,7 @@ namespace DSEASDK
             }
 
             parameters.AddRange(new[] { "ReturnCode", returnCode });
-            Send("Ack" + name.Substring(3), parameters.ToArray());
+            string xml = Xml("Ack" + name.Substring(3), parameters.ToArray());
 
             if (name == "ReqSFLoggedIn")
             {
@@ -200,9 +201,10 @@ namespace DSEASDK
                 }
                 foreach (KeyValuePair<string, string> headset in headsets)
                 {
-                    Send("EvtHeadsetConnected", "HeadsetName", headset.Key, "HeadsetPath", headset.Value);
+                    xml += Xml("EvtHeadsetConnected", "HeadsetName", headset.Key, "HeadsetPath", headset.Value);
                 }
             }
+            Write(xml);
         }
 
         private static void ProcessCommand(string command)
@@ -260,8 +262,15 @@ namespace DSEASDK
                     }
                     Send("EvtHeadsetDisconnected", "HeadsetName", argument, "HeadsetPath", headsetPath);
                     break;
+                case "close":
+                    lock (s_lock)
+                    {
+                        s_stream?.Close();
+                        s_stream = null;
+                    }
+                    break;
                 default:
-                    Console.WriteLine("DSEASDK stand-in: unknown command '" + command + "'. Commands: accept, reject, hold, resume, end, mute, unmute, mutestatus, offhook, plug NAME, unplug NAME.");
+                    Console.WriteLine("DSEASDK stand-in: unknown command '" + command + "'. Commands: accept, reject, hold, resume, end, mute, unmute, mutestatus, offhook, plug NAME, unplug NAME, close.");
                     break;
             }
         }
@@ -292,12 +301,23 @@ namespace DSEASDK
         // Sends one message: its name, then its parameters as name and value pairs.
         private static void Send(string name, params string[] parameters)
         {
+            Write(Xml(name, parameters));
+        }
+
+        // One message as an XML document: its name, then its parameters as name and value pairs.
+        private static string Xml(string name, params string[] parameters)
+        {
             XElement message = new XElement(name);
             for (int i = 0; i < parameters.Length; i += 2)
             {
                 message.Add(new XElement(parameters[i], parameters[i + 1]));
             }
-            string xml = "<?xml version=\"1.0\" encoding=\"utf-8\"?>" + message.ToString(SaveOptions.DisableFormatting);
+            return "<?xml version=\"1.0\" encoding=\"utf-8\"?>" + message.ToString(SaveOptions.DisableFormatting);
+        }
+
+        // Sends messages in one write, then pauses.
+        private static void Write(string xml)
+        {
             byte[] bytes = Encoding.UTF8.GetBytes(xml);
             lock (s_lock)
             {

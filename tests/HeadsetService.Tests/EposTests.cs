@@ -43,9 +43,10 @@ namespace HeadsetService.Tests
         }
 
         /// <summary>
-        /// Starts the DSEASDK stand-in with one headset, then the service, and connects a client.
+        /// Starts the DSEASDK stand-in with one headset and the others given, then the service,
+        /// and connects a client.
         /// </summary>
-        private void Start(bool withStandIn = true)
+        private void Start(bool withStandIn = true, params string[] otherHeadsets)
         {
             if (withStandIn)
             {
@@ -54,7 +55,8 @@ namespace HeadsetService.Tests
                     "stubs", "DSEASDK", "bin", testFolder.Parent.Name, "net48"));
                 m_standIn = new Process
                 {
-                    StartInfo = new ProcessStartInfo(Path.Combine(standInFolder, "DSEASDK"), "DSEASDK.exe \"" + HEADSET + "\"")
+                    StartInfo = new ProcessStartInfo(Path.Combine(standInFolder, "DSEASDK"),
+                        "DSEASDK.exe" + string.Concat(new[] { HEADSET }.Concat(otherHeadsets).Select(headset => " \"" + headset + "\"")))
                     {
                         WorkingDirectory = standInFolder,
                         UseShellExecute = false,
@@ -116,11 +118,21 @@ namespace HeadsetService.Tests
         [Fact]
         public void EstablishConnectionConnectsAndLogsInAndTheHeadsetIsListed()
         {
-            Start();
+            // The login's acknowledge and the eight headsets come in one write, longer than a read.
+            string[] otherHeadsets = Enumerable.Range(1, 7).Select(i => "EPOS IMPACT 100" + i).ToArray();
+            Start(true, otherHeadsets);
             m_client.Request("EstablishConnection", new { clientName = "Softphone" });
             Assert.Equal("Softphone", (string)Received("ReqEstablishConnection").Element("SFName"));
             Received("ReqSFLoggedIn");
-            Assert.Equal(new[] { HEADSET }, m_client.WaitForDevice("Epos", HEADSET));
+            foreach (string headset in new[] { HEADSET }.Concat(otherHeadsets))
+            {
+                m_client.WaitForDevice("Epos", headset);
+            }
+
+            // The SDK closing the connection: the controller connects and logs in again.
+            Type("close");
+            Received("ReqEstablishConnection");
+            Received("ReqSFLoggedIn");
         }
 
         [Fact]

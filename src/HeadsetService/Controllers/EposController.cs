@@ -109,6 +109,8 @@ namespace HeadsetService.Controllers
         private string                          m_sLastReturnCode = SUCCESS;
         private EposDevice                      m_currentDevice;
         private readonly byte[]                 m_tcpBuffer       = new byte[BUFFER_SIZE];
+        private readonly StringBuilder          m_sbReceived      = new StringBuilder();
+        private readonly Decoder                m_utf8Decoder     = Encoding.UTF8.GetDecoder();
         private readonly Dictionary<string, EposDevice> m_devices = new Dictionary<string, EposDevice>();
         private CallControlState                m_callControlState;
         private readonly object                 m_callControlLock = new object();
@@ -1035,8 +1037,8 @@ namespace HeadsetService.Controllers
                     asyncResult = m_tcpClient.BeginConnect("127.0.0.1", iDseaPort, null, null);
                     if (asyncResult.AsyncWaitHandle.WaitOne(TIMEOUT, false))
                     {
-                        isConnected = true;
                         m_tcpClient.EndConnect(asyncResult);
+                        isConnected = true;
                     }
                     else
                     {
@@ -1051,6 +1053,7 @@ namespace HeadsetService.Controllers
             catch (SocketException socketException)
             {
                 logger.Error($"Socket exception: {socketException.ToString()}");
+                m_tcpClient?.Close();
             }
             finally
             {
@@ -1068,7 +1071,9 @@ namespace HeadsetService.Controllers
 
             var stream = m_tcpClient.GetStream();
 
-            // Begin listening for events
+            // Begin listening for events, with nothing left from an earlier connection
+            m_sbReceived.Clear();
+            m_utf8Decoder.Reset();
             stream.BeginRead(m_tcpBuffer, 0, BUFFER_SIZE, AsyncRead, stream);
 
             // Wait for the 'EvtSocketConnected' from the DSEA SDK
@@ -1193,26 +1198,26 @@ namespace HeadsetService.Controllers
                 var stream = (NetworkStream)asyncResult.AsyncState;
 
                 int cbRecvd = stream.EndRead(asyncResult);
-                string content = UTF8Encoding.UTF8.GetString(m_tcpBuffer, 0, cbRecvd);
-
-                int indexFrom = content.IndexOf('<');
-                if (indexFrom > 0)
+                if (cbRecvd == 0)
                 {
-                    content = content.Substring(indexFrom);
+                    throw new IOException("The DSEA SDK closed the connection.");
                 }
 
-                int indexTo = content.LastIndexOf('>') + 1;
-                if (indexTo < content.Length)
-                {
-                    content = content.Substring(0, indexTo);
-                }
+                // A read may end inside a character or an event: the rest comes with the next read
+                char[] chars = new char[m_utf8Decoder.GetCharCount(m_tcpBuffer, 0, cbRecvd)];
+                m_utf8Decoder.GetChars(m_tcpBuffer, 0, cbRecvd, chars, 0);
+                m_sbReceived.Append(chars);
+                List<string> dseaEvents = TakeDseaEvents();
 
                 if (m_tcpClient.Connected && stream.CanRead)
                 {
                     stream.BeginRead(m_tcpBuffer, 0, BUFFER_SIZE, AsyncRead, stream);
                 }
 
-                ProcessDseaEvent(content);
+                foreach (string dseaEvent in dseaEvents)
+                {
+                    ProcessDseaEvent(dseaEvent);
+                }
             }
             catch (IOException)
             {
@@ -1245,6 +1250,51 @@ namespace HeadsetService.Controllers
                     logger.Debug($"AsyncRead - Error reading from the DSEA SDK: {exception.ToString()}");
                 }
             }
+        }
+
+        /// <summary>
+        /// Takes the complete events from the start of the received text. An event is the root
+        /// element of an XML document; an incomplete last one stays for the next read.
+        /// </summary>
+        /// <returns>The complete events, in the order they were received.</returns>
+        private List<string> TakeDseaEvents()
+        {
+            var dseaEvents = new List<string>();
+            string received = m_sbReceived.ToString();
+            int indexTo = 0;
+            while (true)
+            {
+                // The root element starts at the first '<' that does not open a declaration
+                int indexFrom = received.IndexOf('<', indexTo);
+                while (indexFrom >= 0 && indexFrom + 1 < received.Length && received[indexFrom + 1] == '?')
+                {
+                    indexFrom = received.IndexOf('<', indexFrom + 1);
+                }
+                int indexNameEnd = (indexFrom >= 0) ? received.IndexOfAny(new[] { ' ', '\t', '\r', '\n', '/', '>' }, indexFrom + 1) : -1;
+                int indexStartTagEnd = (indexNameEnd >= 0) ? received.IndexOf('>', indexNameEnd) : -1;
+                if (indexStartTagEnd < 0)
+                {
+                    break;
+                }
+
+                int indexEventEnd = indexStartTagEnd + 1;
+                if (received[indexStartTagEnd - 1] != '/')
+                {
+                    string endTag = "</" + received.Substring(indexFrom + 1, indexNameEnd - indexFrom - 1) + ">";
+                    indexEventEnd = received.IndexOf(endTag, indexStartTagEnd, StringComparison.Ordinal);
+                    if (indexEventEnd < 0)
+                    {
+                        break;
+                    }
+                    indexEventEnd += endTag.Length;
+                }
+
+                dseaEvents.Add(received.Substring(indexFrom, indexEventEnd - indexFrom));
+                indexTo = indexEventEnd;
+            }
+            m_sbReceived.Remove(0, indexTo);
+
+            return dseaEvents;
         }
 
         /// <summary>
