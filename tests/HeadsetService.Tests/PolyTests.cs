@@ -138,9 +138,9 @@ namespace HeadsetService.Tests
         [Fact]
         public void TheClientGoingAwayUnregistersTheSession()
         {
+            m_device = COMDevice.Plug(HEADSET);
             m_client.Request("EstablishConnection", new { clientName = "Softphone" });
             Wait.Until(() => COMSessionManager.RegisteredPluginNames.Contains("Softphone"));
-            m_device = COMDevice.Plug(HEADSET);
             m_client.WaitForDevice("Poly", HEADSET);
             m_client.Request("ActivateDevice", new { device = HEADSET });
             m_client.Dispose();
