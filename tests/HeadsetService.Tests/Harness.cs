@@ -6,6 +6,7 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using HeadsetService.Controllers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -254,6 +255,27 @@ namespace HeadsetService.Tests
             {
                 Assert.True(DateTime.UtcNow < deadline, "The condition did not come true in time.");
                 Thread.Sleep(20);
+            }
+        }
+    }
+
+    internal static class ControllerChecks
+    {
+        /// <summary>
+        /// Once the controller lists the device and activates it, it refuses another that is not
+        /// plugged.
+        /// </summary>
+        public static void ActivatingADeviceThatIsNotPluggedFails(IController controller, string device, string otherDevice)
+        {
+            try
+            {
+                Wait.Until(() => controller.DeviceNameList.Contains(device));
+                Assert.True(controller.Activate(device));
+                Assert.False(controller.Activate(otherDevice));
+            }
+            finally
+            {
+                controller.Dispose();
             }
         }
     }

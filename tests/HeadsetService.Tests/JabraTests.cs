@@ -54,17 +54,7 @@ namespace HeadsetService.Tests
         [Fact]
         public void ActivatingADeviceThatIsNotPluggedFails()
         {
-            JabraController controller = new JabraController();
-            try
-            {
-                Wait.Until(() => controller.DeviceNameList.Contains(HEADSET));
-                Assert.True(controller.Activate(HEADSET));
-                Assert.False(controller.Activate(OTHER_HEADSET));
-            }
-            finally
-            {
-                controller.Dispose();
-            }
+            ControllerChecks.ActivatingADeviceThatIsNotPluggedFails(new JabraController(), HEADSET, OTHER_HEADSET);
         }
 
         [Fact]

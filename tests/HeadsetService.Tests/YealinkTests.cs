@@ -66,17 +66,7 @@ namespace HeadsetService.Tests
         [Fact]
         public void ActivatingADeviceThatIsNotPluggedFails()
         {
-            YealinkController controller = new YealinkController();
-            try
-            {
-                Wait.Until(() => controller.DeviceNameList.Contains(DONGLE));
-                Assert.True(controller.Activate(DONGLE));
-                Assert.False(controller.Activate(OTHER_HEADSET));
-            }
-            finally
-            {
-                controller.Dispose();
-            }
+            ControllerChecks.ActivatingADeviceThatIsNotPluggedFails(new YealinkController(), DONGLE, OTHER_HEADSET);
         }
 
         [Fact]
