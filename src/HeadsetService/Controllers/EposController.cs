@@ -260,7 +260,7 @@ namespace HeadsetService.Controllers
         }
 
         /// <summary>
-        /// Activates the <see cref="HeadsetDevice"/> with the given name.
+        /// Activates the <see cref="EposDevice"/> with the given name.
         /// </summary>
         /// <param name="deviceName">The device name.</param>
         /// <returns>True if the given device was found and activated; otherwise false.</returns>
@@ -308,7 +308,7 @@ namespace HeadsetService.Controllers
         }
 
         /// <summary>
-        /// Deactivates the current <see cref="HeadsetDevice"/>.
+        /// Deactivates the current <see cref="EposDevice"/>.
         /// </summary>
         public void Deactivate()
         {
@@ -1013,8 +1013,8 @@ namespace HeadsetService.Controllers
             logger.Debug("InternalConnect");
 
             // Check if the DSEA SDK process is running
-            Process[] p = Process.GetProcessesByName("DSEASDK");
-            if (p.Length == 0)
+            Process[] dseaProcesses = Process.GetProcessesByName("DSEASDK");
+            if (dseaProcesses.Length == 0)
             {
                 logger.Debug("InternalConnect end - The DSEA SDK process is not running.");
                 return;

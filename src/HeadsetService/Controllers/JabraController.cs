@@ -175,10 +175,10 @@ namespace HeadsetService.Controllers
                 {
                     foreach (IDevice device in m_devices.Values)
                     {
-                        var s = GetAudioDeviceName(device);
-                        if (!string.IsNullOrEmpty(s))
+                        var deviceName = GetAudioDeviceName(device);
+                        if (!string.IsNullOrEmpty(deviceName))
                         {
-                            list.Add(s);
+                            list.Add(deviceName);
                         }
                     }
                 }
@@ -709,7 +709,7 @@ namespace HeadsetService.Controllers
                     {
                         InternalStopRinging();
                     }
-                    InternalUmute();
+                    InternalUnmute();
 
                     try
                     {
@@ -1016,7 +1016,7 @@ namespace HeadsetService.Controllers
             SetCallControlState(CallControlState.Idle);
         }
 
-        private void InternalUmute()
+        private void InternalUnmute()
         {
             if (m_currentDevice != null)
             {

@@ -509,24 +509,24 @@ namespace HeadsetService.Controllers
                 case CallControlState.TwoCalls:
                     if (null != m_primaryCall && null != m_secondaryCall)
                     {
-                        PolyCall activeCall = null;
+                        PolyCall heldCall = null;
                         if (m_primaryCall.CallId == callId)
                         {
-                            activeCall = m_primaryCall;
+                            heldCall = m_primaryCall;
                         }
                         else if (m_secondaryCall.CallId == callId)
                         {
-                            activeCall = m_secondaryCall;
+                            heldCall = m_secondaryCall;
                         }
-                        if (null != activeCall)
+                        if (null != heldCall)
                         {
                             try
                             {
-                                if (false == activeCall.Held)
+                                if (false == heldCall.Held)
                                 {
-                                    logger.Debug("HeldCall - Holding Poly Call - PolyCallId: " + activeCall.PolyCallId);
-                                    m_session.GetCallCommand().HoldCall(activeCall);
-                                    activeCall.Held = true;
+                                    logger.Debug("HeldCall - Holding Poly Call - PolyCallId: " + heldCall.PolyCallId);
+                                    m_session.GetCallCommand().HoldCall(heldCall);
+                                    heldCall.Held = true;
                                 }
                                 logger.Debug("HeldCall - Two calls. Primary: " + m_primaryCall.CallId +
                                              ", secondary: " + m_secondaryCall.CallId);
