@@ -51,7 +51,7 @@ namespace HeadsetService.Controllers
                 },
                 DeviceCatalogue = new DeviceCatalogue
                 {
-                    DelayInSecondsBeforeStartingRefresh = default(uint),
+                    DelayInSecondsBeforeStartingRefresh = 0,
                     FetchDataForUnknownDevicesInTheBackground = false,
                     PreloadZipFile = string.Empty,
                     RefreshAtConnect = false,

@@ -47,45 +47,38 @@ namespace HeadsetService.Requests
         // To match with latest API V2 specification
         public static RequestType DeserializeRequestType(string request)
         {
-            ClientRequestType result = JsonConvert.DeserializeObject<ClientRequestType>(request);
-            return result.requestType;
+            return JsonConvert.DeserializeObject<ClientRequestType>(request).requestType;
         }
 
         // To match with latest API V2 specification
         public static ClientRequest DeserializeClientRequest(string request)
         {
-            ClientRequest result = JsonConvert.DeserializeObject<ClientRequest>(ExtractContent(request));
-            return result;
+            return JsonConvert.DeserializeObject<ClientRequest>(ExtractContent(request));
         }
 
         public static EstablishConnectionRequest DeserializeEstablishConnectionRequest(string request)
         {
-            EstablishConnectionRequest result = JsonConvert.DeserializeObject<EstablishConnectionRequest>(ExtractContent(request));
-            return result;
+            return JsonConvert.DeserializeObject<EstablishConnectionRequest>(ExtractContent(request));
         }
 
         public static ActivateDeviceRequest DeserializeActivateDeviceRequest(string request)
         {
-            ActivateDeviceRequest result = JsonConvert.DeserializeObject<ActivateDeviceRequest>(ExtractContent(request));
-            return result;
+            return JsonConvert.DeserializeObject<ActivateDeviceRequest>(ExtractContent(request));
         }
 
         public static CallRequest DeserializeCallRequest(string request)
         {
-            CallRequest result = JsonConvert.DeserializeObject<CallRequest>(ExtractContent(request));
-            return result;
+            return JsonConvert.DeserializeObject<CallRequest>(ExtractContent(request));
         }
 
         public static IncomingCallRequest DeserializeIncomingCallRequest(string request)
         {
-            IncomingCallRequest result = JsonConvert.DeserializeObject<IncomingCallRequest>(ExtractContent(request));
-            return result;
+            return JsonConvert.DeserializeObject<IncomingCallRequest>(ExtractContent(request));
         }
 
         public static OutgoingCallRequest DeserializeOutgoingCallRequest(string request)
         {
-            OutgoingCallRequest result = JsonConvert.DeserializeObject<OutgoingCallRequest>(ExtractContent(request));
-            return result;
+            return JsonConvert.DeserializeObject<OutgoingCallRequest>(ExtractContent(request));
         }
     }
 }
