@@ -692,40 +692,7 @@ namespace HeadsetService.Controllers
 
             if (m_hubActiveDevice != null)
             {
-                PolyDevice oldDevice = m_hubActiveDevice;
-                m_hubActiveDevice.ReleaseDevice();
-                m_hubActiveDevice = GetHubActiveDevice();
-                if (m_hubActiveDevice != null)
-                {
-                    if (m_hubActiveDevice.ProductName != oldDevice.ProductName)
-                    {
-                        if (null != m_currentDevice)
-                        {
-                            logger.Debug("OnDeviceAdded - Current Device removed");
-                            ResetCallControlState();
-                            m_currentDevice = null;
-                        }
-                        FireControllerDeviceEvent(new ControllerDeviceEventArgs(this, oldDevice.ProductName,
-                            DeviceEventType.DeviceDisconnected));
-                        FireControllerDeviceEvent(new ControllerDeviceEventArgs(this, m_hubActiveDevice.ProductName,
-                            DeviceEventType.DeviceConnected));
-                    }
-                    else if (null != m_currentDevice)
-                    {
-                        m_currentDevice = m_hubActiveDevice;
-                    }
-                }
-                else
-                {
-                    if (null != m_currentDevice)
-                    {
-                        logger.Debug("OnDeviceAdded - Current Device removed");
-                        ResetCallControlState();
-                        m_currentDevice = null;
-                    }
-                    FireControllerDeviceEvent(new ControllerDeviceEventArgs(this, oldDevice.ProductName,
-                        DeviceEventType.DeviceDisconnected));
-                }
+                ReplaceHubActiveDevice();
             }
             else
             {
@@ -745,32 +712,43 @@ namespace HeadsetService.Controllers
 
             if (m_hubActiveDevice != null)
             {
-                PolyDevice oldDevice = m_hubActiveDevice;
-                m_hubActiveDevice.ReleaseDevice();
-                m_hubActiveDevice = GetHubActiveDevice();
-                if (m_hubActiveDevice == null || m_hubActiveDevice.ProductName != oldDevice.ProductName)
-                {
-                    if (null != m_currentDevice)
-                    {
-                        logger.Debug("OnDeviceRemoved - Current Device removed");
-                        ResetCallControlState();
-                        m_currentDevice = null;
-                    }
-                    FireControllerDeviceEvent(new ControllerDeviceEventArgs(this, oldDevice.ProductName,
-                        DeviceEventType.DeviceDisconnected));
-                    if (m_hubActiveDevice != null)
-                    {
-                        FireControllerDeviceEvent(new ControllerDeviceEventArgs(this, m_hubActiveDevice.ProductName,
-                            DeviceEventType.DeviceConnected));
-                    }
-                }
-                else if (null != m_currentDevice)
-                {
-                    // The old device object was released: the current device is the hub's new one
-                    m_currentDevice = m_hubActiveDevice;
-                }
+                ReplaceHubActiveDevice();
             }
             logger.Debug("OnDeviceRemoved end");
+        }
+
+        /// <summary>
+        /// Releases the hub's active device and asks the hub for its active device again, after a
+        /// device was added or removed. Another product (or none) is reported as the old device
+        /// disconnected, and the current device is dropped, then as the new one connected; the
+        /// same product stays the current device.
+        /// </summary>
+        private void ReplaceHubActiveDevice()
+        {
+            PolyDevice oldDevice = m_hubActiveDevice;
+            m_hubActiveDevice.ReleaseDevice();
+            m_hubActiveDevice = GetHubActiveDevice();
+            if (m_hubActiveDevice == null || m_hubActiveDevice.ProductName != oldDevice.ProductName)
+            {
+                if (null != m_currentDevice)
+                {
+                    logger.Debug("ReplaceHubActiveDevice - Current Device removed");
+                    ResetCallControlState();
+                    m_currentDevice = null;
+                }
+                FireControllerDeviceEvent(new ControllerDeviceEventArgs(this, oldDevice.ProductName,
+                    DeviceEventType.DeviceDisconnected));
+                if (m_hubActiveDevice != null)
+                {
+                    FireControllerDeviceEvent(new ControllerDeviceEventArgs(this, m_hubActiveDevice.ProductName,
+                        DeviceEventType.DeviceConnected));
+                }
+            }
+            else if (null != m_currentDevice)
+            {
+                // The old device object was released: the current device is the hub's new one
+                m_currentDevice = m_hubActiveDevice;
+            }
         }
 
         private void CallEvents_onCallStateChanged(COMCallEventArgs e)
